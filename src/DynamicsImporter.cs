@@ -262,16 +262,37 @@ namespace Selletec.ErpLink.DynamicsAx
 		private void ProcessRecord(XmlElement element)
 		{
 			var axaptaWrapper = CreateWrapper( element );
-			var axaptaRecord = (AxaptaRecord) axaptaWrapper.Record;
+			// A class object (IsObject="true") is no record: its values go through the wrapper.
+			var axaptaRecord = axaptaWrapper.Record as AxaptaRecord;
 			
 			// Existing records keep their values unless the element asks for update="true".
 			if (axaptaWrapper.IsNew || element.GetAttribute( "update" ) == "true")
 			{
-				SetFields( axaptaRecord, element, "Set/*" );
+				if (axaptaRecord != null)
+				{
+					SetFields( axaptaRecord, element, "Set/*" );
+				}
+				else
+				{
+					foreach (XmlElement setElement in element.SelectNodes( "Set/*" ))
+					{
+						axaptaWrapper.Set( GetFieldName( setElement ), GetNumberFromSequence( setElement ) ?? EvaluateArgument( setElement ) );
+					}
+				}
 				axaptaWrapper.Save();
 			}
 
-			GetFields( axaptaRecord, element, "Get/*" );
+			if (axaptaRecord != null)
+			{
+				GetFields( axaptaRecord, element, "Get/*" );
+			}
+			else
+			{
+				foreach (XmlElement getElement in element.SelectNodes( "Get/*" ))
+				{
+					_variables[ getElement.GetAttribute( "Result", true ) ] = axaptaWrapper.Get( GetFieldName( getElement ) );
+				}
+			}
 			Store( axaptaWrapper.Record, element[ "Store" ] );
 
 			// The SalesTable element yields the order number returned by Import.

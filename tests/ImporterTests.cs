@@ -14,6 +14,17 @@ namespace Selletec.ErpLink.DynamicsAx.Tests
 	public class ImporterTests
 	{
 		[Fact]
+		public void ObjectElementRunsThroughItsMethods()
+		{
+			var salesId = Import( @"<Root>
+				<SomeClass IsObject=""true""><Set><parmName>T11-ORDER</parmName></Set><Get><parmName Result=""Name"" /></Get></SomeClass>
+				<SalesTable><Set><SalesId valueOf=""Name"" /></Set></SalesTable>
+			</Root>" );
+
+			Assert.Equal( "T11-ORDER", salesId );
+		}
+
+		[Fact]
 		public void StylesheetAsksWhetherProductExists()
 		{
 			Import( "<Root><InventTable><Set><ItemId>T12-ITEM</ItemId></Set></InventTable></Root>" );
