@@ -284,7 +284,8 @@ namespace Selletec.ErpLink.DynamicsAx
 
 			if (axaptaRecord != null)
 			{
-				GetFields( axaptaRecord, element, "Get/*" );
+				// Read from the wrapper: saving an InventDim swaps in the row findOrCreate returned.
+				GetFields( (AxaptaRecord) axaptaWrapper.Record, element, "Get/*" );
 			}
 			else
 			{
