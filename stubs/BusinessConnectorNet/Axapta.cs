@@ -9,7 +9,6 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 	public class Axapta
 	{
 		private static readonly Dictionary<string, List<AxaptaRecord>> _tables = new Dictionary<string, List<AxaptaRecord>>( StringComparer.OrdinalIgnoreCase );
-		private static readonly Dictionary<string, string> _baseTables = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase ) { { "EcoResDistinctProduct", "EcoResProduct" } };
 		private static long _lastRecId;
 
 		private readonly List<AxaptaRecord> _insertedInTransaction = new List<AxaptaRecord>();
@@ -30,9 +29,8 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
 		public void TTSCommit()
 		{
-			if (--_transactionLevel <= 0)
+			if (--_transactionLevel == 0)
 			{
-				_transactionLevel = 0;
 				_insertedInTransaction.Clear();
 			}
 		}
@@ -45,7 +43,6 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 				{
 					rows.Remove( record );
 				}
-				record.Found = false;
 			}
 			_insertedInTransaction.Clear();
 			_transactionLevel = 0;
@@ -87,9 +84,10 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 				return CreateAxaptaRecord( tableName );
 			}
 
-			var created = arguments.OfType<AxaptaRecord>().FirstOrDefault() ?? CreateAxaptaRecord( tableName );
-			if (created.IsEmpty)
+			var created = arguments.OfType<AxaptaRecord>().FirstOrDefault();
+			if (created == null)
 			{
+				created = CreateAxaptaRecord( tableName );
 				for (var i = 0; i < arguments.Length; i++)
 				{
 					created.set_Field( "Arg" + (i + 1), arguments[ i ] );
@@ -102,10 +100,10 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 		internal long Insert(AxaptaRecord record)
 		{
 			Rows( record.TableName ).Add( record );
-			string baseTable;
-			if (_baseTables.TryGetValue( record.TableName, out baseTable ))
+			// A distinct product is also a row of EcoResProduct, the table it derives from.
+			if (record.TableName == "EcoResDistinctProduct")
 			{
-				Rows( baseTable ).Add( record );
+				Rows( "EcoResProduct" ).Add( record );
 			}
 			if (_transactionLevel > 0)
 			{

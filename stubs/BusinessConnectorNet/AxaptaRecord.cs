@@ -22,20 +22,11 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 		public bool Found
 		{
 			get { return _found; }
-			internal set
-			{
-				_found = value;
-			}
 		}
 
 		internal string TableName
 		{
 			get { return _tableName; }
-		}
-
-		internal bool IsEmpty
-		{
-			get { return _fields.Count == 0; }
 		}
 
 		public object get_Field(string fieldName)
