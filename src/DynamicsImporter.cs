@@ -422,7 +422,7 @@ namespace Selletec.ErpLink.DynamicsAx
 				var recordRole = CallStaticRecordMethod( "LogisticsLocationRole", "findByType", ParseRoleTypeValue( roleTypeName ) );
 				// A role type name that matches no role stops the address with an error instead of
 				// saving it without a role.
-				if (recordRole == null)
+				if (! recordRole.Found)
 				{
 					throw new InvalidOperationException( string.Format( "Role was not found. [RoleType: \"{0}\"]", roleTypeName ) );
 				}
@@ -664,19 +664,18 @@ namespace Selletec.ErpLink.DynamicsAx
 			{
 				throw new InvalidOperationException( "Invalid format of sequence method call." );
 			}
-			if (withTrans)
+			// A withTrans number is taken in a transaction of its own, aborted if the call throws.
+			using (var scope = withTrans ? CreateScope() : null)
 			{
-				_axapta.TTSBegin();
-			}
+				var numberSequence = CallStaticClassMethod( "NumberSeq", "newGetNum", CallStaticRecordMethod( arguments[0], arguments[1] ) );
+				var number = numberSequence.Call( "num" );
 
-			var numberSequence = CallStaticClassMethod( "NumberSeq", "newGetNum", CallStaticRecordMethod( arguments[0], arguments[1] ) );
-			var number = numberSequence.Call( "num" );
-
-			if (withTrans)
-			{
-				_axapta.TTSCommit();
+				if (scope != null)
+				{
+					scope.Commit();
+				}
+				return number;
 			}
-			return number;
 		}
 
 		private object Invoke(AxaptaRecord record, XmlElement element)

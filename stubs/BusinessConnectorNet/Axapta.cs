@@ -14,6 +14,21 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 		private readonly List<AxaptaRecord> _insertedInTransaction = new List<AxaptaRecord>();
 		private int _transactionLevel;
 
+		/// <summary>
+		/// The store starts with a location role of each role type the importer names, as a server
+		/// holds them.
+		/// </summary>
+		static Axapta()
+		{
+			var axapta = new Axapta();
+			foreach (var type in new[] { 1, 2, 5, 6, 7, 9, 16 })
+			{
+				var role = axapta.CreateAxaptaRecord( "LogisticsLocationRole" );
+				role.set_Field( "Type", type );
+				role.Insert();
+			}
+		}
+
 		public void Logon(string company, string language, string objectServer, string configuration)
 		{
 		}
