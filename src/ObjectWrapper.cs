@@ -11,7 +11,7 @@ namespace Selletec.ErpLink.DynamicsAx
 	{
 		private readonly AxaptaObject _axaptaObject;
 
-		public ObjectWrapper(AxaptaObject axaptaObject, string tableName) : base( true, tableName )
+		public ObjectWrapper(AxaptaObject axaptaObject, string objectName) : base( true, objectName )
 		{
 			if (axaptaObject == null)
 			{
