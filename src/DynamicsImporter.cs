@@ -445,7 +445,7 @@ namespace Selletec.ErpLink.DynamicsAx
 				return;
 			}
 
-			CallStaticRecordMethod( "LogisticsLocation", "create", "Phone", 0 );
+			CallStaticRecordMethod( "LogisticsLocation", "create", "Phone", NO );
 
 			var recordContact = CreateRecord( "DirPartyContactInfoView" );
 			SetFieldValue( recordContact, "LocationName", "Phone" );
@@ -468,7 +468,7 @@ namespace Selletec.ErpLink.DynamicsAx
 				return;
 			}
 
-			CallStaticRecordMethod( "LogisticsLocation", "create", "Email", 0 );
+			CallStaticRecordMethod( "LogisticsLocation", "create", "Email", NO );
 
 			var recordContact = CreateRecord( "DirPartyContactInfoView" );
 			SetFieldValue( recordContact, "LocationName", "Email" );
