@@ -364,13 +364,13 @@ namespace Selletec.ErpLink.DynamicsAx
 				// Inside the transaction the person is created and their name fields and contacts
 				// filled in together, so a failure leaves no partial contact.
 				recordContact = CallStaticRecordMethod( "ContactPerson", "findOrCreateNameParty", partyRecId, name );
-				var recId = recordContact.get_Field( "Party" );
+				var personPartyRecId = recordContact.get_Field( "Party" );
 
-				var recordPersonName = CallStaticRecordMethod( "DirPersonName", "find", recId );
+				var recordPersonName = CallStaticRecordMethod( "DirPersonName", "find", personPartyRecId );
 				SetFields( recordPersonName, element, "Set/*[@source='DirPersonName']" );
 
-				CreatePhoneContact( element.GetChildText( "Phone", false ), recId );
-				CreateEmailContact( element.GetChildText( "Email", false ), recId );
+				CreatePhoneContact( element.GetChildText( "Phone", false ), personPartyRecId );
+				CreateEmailContact( element.GetChildText( "Email", false ), personPartyRecId );
 
 				scope.Commit();
 			}
